@@ -153,7 +153,7 @@ namespace CxMenuCli.Commands
                 {
                     using (var parent = RegistryHelper.OpenWritable(enabledParentPath))
                     {
-                        if (parent != null && Array.IndexOf(parent.GetSubKeyNames(), enabledLeaf) >= 0)
+                        if (parent != null && RegistryHelper.HasSubKey(parent, enabledLeaf))
                             parent.DeleteSubKeyTree(enabledLeaf);
                     }
                     return true;
@@ -207,14 +207,14 @@ namespace CxMenuCli.Commands
                         return false;
 
                     // 已禁用，清理主路径残留（幂等）
-                    if (Array.IndexOf(parent.GetSubKeyNames(), disabledChild) >= 0)
+                    if (RegistryHelper.HasSubKey(parent, disabledChild))
                     {
-                        if (Array.IndexOf(parent.GetSubKeyNames(), enabledChild) >= 0)
+                        if (RegistryHelper.HasSubKey(parent, enabledChild))
                             parent.DeleteSubKeyTree(enabledChild);
                         return true;
                     }
 
-                    if (Array.IndexOf(parent.GetSubKeyNames(), enabledChild) < 0)
+                    if (!RegistryHelper.HasSubKey(parent, enabledChild))
                         return false;
 
                     using (var src = parent.OpenSubKey(enabledChild))
@@ -296,7 +296,7 @@ namespace CxMenuCli.Commands
                 {
                     using (var parent = RegistryHelper.OpenWritable(enabledParentPath))
                     {
-                        if (parent != null && Array.IndexOf(parent.GetSubKeyNames(), enabledLeaf) >= 0)
+                        if (parent != null && RegistryHelper.HasSubKey(parent, enabledLeaf))
                             parent.DeleteSubKeyTree(enabledLeaf);
                     }
                     return true;

@@ -251,7 +251,7 @@ namespace CxMenuCli.Commands
                     // 主路径已存在 → 清理禁用副本
                     using (var parent = RegistryHelper.OpenWritable(disParentPath))
                     {
-                        if (parent != null && Array.IndexOf(parent.GetSubKeyNames(), disLeaf) >= 0)
+                        if (parent != null && RegistryHelper.HasSubKey(parent, disLeaf))
                             parent.DeleteSubKeyTree(disLeaf);
                     }
                     return true;
@@ -303,15 +303,15 @@ namespace CxMenuCli.Commands
                         return false;
 
                     // 目标名已存在（被启用） → 清理禁用残留
-                    if (Array.IndexOf(parent.GetSubKeyNames(), enabledLeaf) >= 0)
+                    if (RegistryHelper.HasSubKey(parent, enabledLeaf))
                     {
-                        if (Array.IndexOf(parent.GetSubKeyNames(), disabledLeaf) >= 0)
+                        if (RegistryHelper.HasSubKey(parent, disabledLeaf))
                             parent.DeleteSubKeyTree(disabledLeaf);
                         return true;
                     }
 
                     // 禁用名存在 → 拷贝到启用名
-                    if (Array.IndexOf(parent.GetSubKeyNames(), disabledLeaf) < 0)
+                    if (!RegistryHelper.HasSubKey(parent, disabledLeaf))
                         return false;
 
                     using (var src = parent.OpenSubKey(disabledLeaf))
@@ -399,7 +399,7 @@ namespace CxMenuCli.Commands
                 {
                     using (var parent = RegistryHelper.OpenWritable(disabledParentPath))
                     {
-                        if (parent != null && Array.IndexOf(parent.GetSubKeyNames(), disabledLeaf) >= 0)
+                        if (parent != null && RegistryHelper.HasSubKey(parent, disabledLeaf))
                             parent.DeleteSubKeyTree(disabledLeaf);
                     }
                     return true;

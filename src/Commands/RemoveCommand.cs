@@ -114,9 +114,8 @@ namespace CxMenuCli.Commands {
 
                 using (Microsoft.Win32.RegistryKey parent = RegistryHelper.OpenWritable(parentPath)) {
                     if (parent == null) return false;
-                    // Array.IndexOf matches exactly and is case-sensitive, so a leaf spelled with
-                    // different case counts as absent.
-                    bool exists = Array.IndexOf(parent.GetSubKeyNames(), leaf) >= 0;
+                    // The leaf is matched without regard to case, as the registry matches names.
+                    bool exists = RegistryHelper.HasSubKey(parent, leaf);
                     if (!exists) return false;
                     parent.DeleteSubKeyTree(leaf);
                     return true;

@@ -48,6 +48,15 @@ namespace CxMenuCli.Services
         }
 
         /// <summary>
+        /// Whether parent holds a subkey of that name; names match without regard to case, as the
+        /// registry itself matches them.
+        /// </summary>
+        public static bool HasSubKey(RegistryKey parent, string name)
+        {
+            return Array.Exists(parent.GetSubKeyNames(), n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
         /// Read a string value under a shell item.
         /// </summary>
         public static string GetStringValue(RegistryKey key, string valueName)
@@ -276,7 +285,7 @@ namespace CxMenuCli.Services
                                 if (destParent == null) return false;
                                 // An existing destination of the same name is wiped first, so the
                                 // result holds only the source's content and no leftover subkeys.
-                                if (Array.IndexOf(destParent.GetSubKeyNames(), destLeafName) >= 0)
+                                if (HasSubKey(destParent, destLeafName))
                                     destParent.DeleteSubKeyTree(destLeafName);
                                 using (var dest = destParent.CreateSubKey(destLeafName))
                                 {
@@ -322,7 +331,7 @@ namespace CxMenuCli.Services
                 using (var destParent = OpenWritable(destParentFullPath))
                 {
                     if (destParent == null) return;
-                    if (Array.IndexOf(destParent.GetSubKeyNames(), destLeafName) >= 0)
+                    if (HasSubKey(destParent, destLeafName))
                         destParent.DeleteSubKeyTree(destLeafName);
                 }
             }
@@ -343,7 +352,7 @@ namespace CxMenuCli.Services
                     if (parent == null) return false;
                     // An existing key under newName is deleted before the copy, even if the copy
                     // then fails; the same applies when newName equals oldName.
-                    if (Array.IndexOf(parent.GetSubKeyNames(), newName) >= 0)
+                    if (HasSubKey(parent, newName))
                         parent.DeleteSubKeyTree(newName);
                     bool copyOk = false;
                     using (var source = parent.OpenSubKey(oldName))
@@ -359,7 +368,7 @@ namespace CxMenuCli.Services
                         {
                             // A half-populated dest must not survive the rename; if the
                             // copy succeeded (copyOk) leave the new key alone.
-                            if (!copyOk && Array.IndexOf(parent.GetSubKeyNames(), newName) >= 0)
+                            if (!copyOk && HasSubKey(parent, newName))
                                 parent.DeleteSubKeyTree(newName);
                         }
                     }
