@@ -149,7 +149,10 @@ namespace CxMenuCli.Commands
                 string disabledLeaf = RegistryHelper.GetLeafName(target.RegPathDisabled);
 
                 // 禁用路径已存在 → 清理主路径残留（幂等）
-                if (RegistryHelper.OpenWritable(target.RegPathDisabled) != null)
+                bool disabledExists;
+                using (var disabledKey = RegistryHelper.OpenWritable(target.RegPathDisabled))
+                    disabledExists = disabledKey != null;
+                if (disabledExists)
                 {
                     using (var parent = RegistryHelper.OpenWritable(enabledParentPath))
                     {
@@ -292,7 +295,10 @@ namespace CxMenuCli.Commands
                 string disabledParentPath = RegistryHelper.GetParentPath(target.RegPathDisabled);
                 string disabledLeaf = RegistryHelper.GetLeafName(target.RegPathDisabled);
 
-                if (RegistryHelper.OpenWritable(target.RegPathDisabled) != null)
+                bool disabledExists;
+                using (var disabledKey = RegistryHelper.OpenWritable(target.RegPathDisabled))
+                    disabledExists = disabledKey != null;
+                if (disabledExists)
                 {
                     using (var parent = RegistryHelper.OpenWritable(enabledParentPath))
                     {
@@ -342,7 +348,8 @@ namespace CxMenuCli.Commands
         {
             foreach (var valueName in source.GetValueNames())
             {
-                var value = source.GetValue(valueName);
+                // Unexpanded, so a REG_EXPAND_SZ value keeps its %vars%.
+                var value = source.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 var kind = source.GetValueKind(valueName);
                 dest.SetValue(valueName, value, kind);
             }

@@ -245,8 +245,10 @@ namespace CxMenuCli.Commands
                 string mainParentPath = RegistryHelper.GetParentPath(target.RegPath);
                 string mainLeaf = RegistryHelper.GetLeafName(target.RegPath);
 
-                // The key opened for this test is never disposed.
-                if (RegistryHelper.OpenWritable(target.RegPath) != null)
+                bool enabledExists;
+                using (var enabledKey = RegistryHelper.OpenWritable(target.RegPath))
+                    enabledExists = enabledKey != null;
+                if (enabledExists)
                 {
                     // 主路径已存在 → 清理禁用副本
                     using (var parent = RegistryHelper.OpenWritable(disParentPath))
@@ -395,7 +397,10 @@ namespace CxMenuCli.Commands
                 string disabledLeaf = RegistryHelper.GetLeafName(target.RegPathDisabled);
 
                 // enabled key exists → clean up disabled variant
-                if (RegistryHelper.OpenWritable(target.RegPath) != null)
+                bool enabledExists;
+                using (var enabledKey = RegistryHelper.OpenWritable(target.RegPath))
+                    enabledExists = enabledKey != null;
+                if (enabledExists)
                 {
                     using (var parent = RegistryHelper.OpenWritable(disabledParentPath))
                     {
@@ -459,7 +464,8 @@ namespace CxMenuCli.Commands
         {
             foreach (var valueName in source.GetValueNames())
             {
-                var value = source.GetValue(valueName);
+                // Unexpanded, so a REG_EXPAND_SZ value keeps its %vars%.
+                var value = source.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 var kind = source.GetValueKind(valueName);
                 dest.SetValue(valueName, value, kind);
             }

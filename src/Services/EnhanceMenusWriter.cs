@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
 using System.Xml;
 
 namespace CxMenuCli.Services
@@ -106,41 +107,47 @@ namespace CxMenuCli.Services
             if (valueXN == null)
                 return;
 
-            // Only one child of Value is written: the one picked for the current UI culture.
-            var bestValueXN = SelectBestCultureNode(valueXN.ChildNodes);
-            if (bestValueXN == null || bestValueXN.Attributes == null)
-                return;
-
-            using (var writableKey = RegistryHelper.CreateWritable(regPath))
+            // Each type of child (REG_SZ, REG_DWORD, ...) is written; of several children of one
+            // type, only the one picked for the current UI culture.
+            var typeNames = new HashSet<string>();
+            foreach (XmlNode typeXN in valueXN.ChildNodes)
             {
-                if (writableKey == null)
-                    return;
+                if (typeXN is XmlComment || !typeNames.Add(typeXN.Name)) continue;
+                var bestValueXN = SelectBestCultureNode(valueXN.SelectNodes(typeXN.Name));
+                if (bestValueXN == null || bestValueXN.Attributes == null)
+                    continue;
 
-                foreach (XmlAttribute attribute in bestValueXN.Attributes)
+                using (var writableKey = RegistryHelper.CreateWritable(regPath))
                 {
-                    // The child element's name picks the registry type. Names other than these
-                    // three are ignored.
-                    switch (bestValueXN.Name)
+                    if (writableKey == null)
+                        return;
+
+                    foreach (XmlAttribute attribute in bestValueXN.Attributes)
                     {
-                        case "REG_SZ":
-                            // 展开环境变量（如 %ProgramFiles%、%SystemRoot%）
-                            writableKey.SetValue(attribute.Name,
-                                Environment.ExpandEnvironmentVariables(attribute.Value),
-                                RegistryValueKind.String);
-                            break;
-                        case "REG_EXPAND_SZ":
-                            // 保留 %ProgramFiles% 等环境变量占位符，不做展开
-                            writableKey.SetValue(attribute.Name, attribute.Value, RegistryValueKind.ExpandString);
-                            break;
-                        case "REG_DWORD":
-                            // "0x" selects base 16, so "0x10" gives 16 and "10" gives 10. In base
-                            // 16, "0xFFFFFFFF" gives -1, which is stored as DWORD 0xFFFFFFFF. Bad
-                            // or out-of-range text throws, and the whole item then reports false.
-                            int fromBase = attribute.Value.ToLowerInvariant().StartsWith("0x") ? 16 : 10;
-                            writableKey.SetValue(attribute.Name,
-                                Convert.ToInt32(attribute.Value, fromBase),
-                                RegistryValueKind.DWord);
-                            break;
+                        // The child element's name picks the registry type. Names other than these
+                        // three are ignored.
+                        switch (bestValueXN.Name)
+                        {
+                            case "REG_SZ":
+                                // 展开环境变量（如 %ProgramFiles%、%SystemRoot%）
+                                writableKey.SetValue(attribute.Name,
+                                    Environment.ExpandEnvironmentVariables(attribute.Value),
+                                    RegistryValueKind.String);
+                                break;
+                            case "REG_EXPAND_SZ":
+                                // 保留 %ProgramFiles% 等环境变量占位符，不做展开
+                                writableKey.SetValue(attribute.Name, attribute.Value, RegistryValueKind.ExpandString);
+                                break;
+                            case "REG_DWORD":
+                                // "0x" selects base 16, so "0x10" gives 16 and "10" gives 10. In base
+                                // 16, "0xFFFFFFFF" gives -1, which is stored as DWORD 0xFFFFFFFF. Bad
+                                // or out-of-range text throws, and the whole item then reports false.
+                                int fromBase = attribute.Value.ToLowerInvariant().StartsWith("0x") ? 16 : 10;
+                                writableKey.SetValue(attribute.Name,
+                                    Convert.ToInt32(attribute.Value, fromBase),
+                                    RegistryValueKind.DWord);
+                                break;
+                        }
                     }
                 }
             }

@@ -274,7 +274,9 @@ namespace CxMenuCli.Services
                         // Record whether dest parent existed BEFORE we (potentially) create it,
                         // so a mid-copy failure can roll back to the original state instead of
                         // leaving a half-copied key tree behind.
-                        bool parentExistedBefore = OpenReadOnly(destParentFullPath) != null;
+                        bool parentExistedBefore;
+                        using (var existingParent = OpenReadOnly(destParentFullPath))
+                            parentExistedBefore = existingParent != null;
                         // Set only after the whole copy finishes, so any early return or exception
                         // inside the try leaves it false and triggers rollback.
                         bool copyOk = false;
@@ -350,8 +352,11 @@ namespace CxMenuCli.Services
                 using (var parent = OpenWritable(parentFullRegPath))
                 {
                     if (parent == null) return false;
+                    // Names equal apart from case are the same key, so there is nothing to move.
+                    if (string.Equals(oldName, newName, StringComparison.OrdinalIgnoreCase))
+                        return HasSubKey(parent, oldName);
                     // An existing key under newName is deleted before the copy, even if the copy
-                    // then fails; the same applies when newName equals oldName.
+                    // then fails.
                     if (HasSubKey(parent, newName))
                         parent.DeleteSubKeyTree(newName);
                     bool copyOk = false;
@@ -392,9 +397,9 @@ namespace CxMenuCli.Services
         {
             foreach (var vn in source.GetValueNames())
             {
-                var val = source.GetValue(vn);
-                // Reading the kind keeps types such as REG_EXPAND_SZ intact instead of letting
-                // SetValue infer a plain string.
+                // Read unexpanded, and with its kind, so REG_EXPAND_SZ keeps its %vars% instead of
+                // being stored expanded or as a plain string.
+                var val = source.GetValue(vn, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 var kind = source.GetValueKind(vn);
                 dest.SetValue(vn, val, kind);
             }

@@ -25,14 +25,20 @@ namespace CxMenuCli.Tests
         /// Creates the key and sets the value (none for a null name); the key is deleted afterwards
         /// from the first level that the test owns, the one named after it or a GUID.
         /// </summary>
-        private void Write(RegistryKey root, string path, string valueName, string value)
+        private void Write(RegistryKey root, string path, string valueName, string value, RegistryValueKind kind = RegistryValueKind.String)
         {
             var parts = path.Split('\\');
             int own = Array.FindIndex(parts, p => p.Contains(name) || p.StartsWith("{"));
             var owned = string.Join("\\", parts.Take(own + 1));
             cleanup.Add(() => root.DeleteSubKeyTree(owned, false));
             using (var key = root.CreateSubKey(path))
-                if (valueName != null) key.SetValue(valueName, value);
+                if (valueName != null) key.SetValue(valueName, value, kind);
+        }
+
+        private static object RawValue(RegistryKey root, string path, string valueName)
+        {
+            using (var key = root.OpenSubKey(path))
+                return key?.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
         }
 
         [Fact]
@@ -118,7 +124,7 @@ namespace CxMenuCli.Tests
         [Fact]
         public void Enable_moves_an_IE_entry_back_from_its_disabled_folder()
         {
-            Write(Registry.CurrentUser, IEMenuExt + "-MenuExt\\" + name, "", "/opt/cx/menu.htm");
+            Write(Registry.CurrentUser, IEMenuExt + "-MenuExt\\" + name, "", "%HOME%/cx/menu.htm", RegistryValueKind.ExpandString);
             cleanup.Add(() => Registry.CurrentUser.DeleteSubKeyTree(IEMenuExt + "MenuExt\\" + name, false));
 
             var run = Cli.Run("enable", $"ie::{name}");
@@ -128,6 +134,8 @@ namespace CxMenuCli.Tests
             var item = Cli.Item(Cli.Run("scan", "ie").Json, $"ie::{name}");
             Assert.True((bool)item["enabled"]);
             Assert.Equal($@"HKEY_CURRENT_USER\SOFTWARE\Microsoft\Internet Explorer\MenuExt\{name}", (string)item["regPath"]);
+            // The move keeps a REG_EXPAND_SZ value unexpanded.
+            Assert.Equal("%HOME%/cx/menu.htm", RawValue(Registry.CurrentUser, IEMenuExt + "MenuExt\\" + name, ""));
         }
 
         [Fact]
@@ -182,6 +190,7 @@ namespace CxMenuCli.Tests
         public void ShellNew_entry_is_disabled_and_enabled_again()
         {
             Write(Registry.ClassesRoot, $@".{name}\ShellNew", "NullFile", "");
+            Write(Registry.ClassesRoot, $@".{name}\ShellNew", "IconPath", "%HOME%/cx.ico", RegistryValueKind.ExpandString);
 
             var disable = Cli.Run("disable", $"shellnew::.{name}");
             var disabled = Cli.Item(Cli.Run("scan", "shellnew").Json, $"shellnew::.{name}");
@@ -193,6 +202,7 @@ namespace CxMenuCli.Tests
             Assert.Equal($@"HKEY_CLASSES_ROOT\.{name}\-ShellNew", (string)disabled["regPath"]);
             Assert.True((bool)enable.Json["ok"]);
             Assert.True((bool)enabled["enabled"]);
+            Assert.Equal("%HOME%/cx.ico", RawValue(Registry.ClassesRoot, $@".{name}\ShellNew", "IconPath"));
         }
 
         [Fact]
@@ -202,12 +212,15 @@ namespace CxMenuCli.Tests
 
             var enable = Cli.Run("enable", "enhancemenus::shell.CopyPath");
             var written = Cli.Item(Cli.Run("scan", "file").Json, "file::copypath");
+            var flags = RawValue(Registry.ClassesRoot, @"*\shell\CopyPath", "CommandFlags");
             var remove = Cli.Run("remove", "enhancemenus::shell.CopyPath");
             var removed = Cli.Item(Cli.Run("scan", "enhancemenus").Json, "enhancemenus::shell.CopyPath");
 
             Assert.True((bool)enable.Json["ok"]);
             Assert.Equal("复制路径", (string)written["name"]);
             Assert.Equal("cmd.exe /c echo \"%1\" | clip", (string)written["command"]);
+            // Both the REG_SZ and the REG_DWORD child of the item's Value are written.
+            Assert.Equal(0x20, flags);
             Assert.True((bool)remove.Json["ok"]);
             Assert.False((bool)removed["enabled"]);
         }
@@ -256,6 +269,15 @@ namespace CxMenuCli.Tests
             Assert.NotEqual(0, noCommand.ExitCode);
             Assert.Equal("", noCommand.Stdout);
             Assert.Contains("disable-batch", noCommand.Stderr);
+        }
+
+        [Fact]
+        public void Renaming_a_key_to_its_own_name_keeps_it()
+        {
+            Write(Registry.CurrentUser, @"Software\" + name, "", "Cx");
+
+            Assert.True(CxMenuCli.Services.RegistryHelper.RenameChildKey(@"HKEY_CURRENT_USER\Software", name, name.ToUpperInvariant()));
+            Assert.Equal("Cx", RawValue(Registry.CurrentUser, @"Software\" + name, ""));
         }
     }
 }
