@@ -343,15 +343,16 @@ namespace CxMenuCli.Services
                 if (resolvedKey != null)
                 {
                     // The item counts as enabled if any handler's default value contains the Guid,
-                    // whatever that handler's own name is.
+                    // whatever that handler's own name is. With no Guid, the handler named by
+                    // KeyName must exist.
                     foreach (var subName in resolvedKey.GetSubKeyNames())
                     {
                         using (var sub = resolvedKey.OpenSubKey(subName))
                         {
                             var val = RegistryHelper.GetStringValue(sub, null);
-                            // With no Guid, the search text is empty and matches any handler that
-                            // has a default value.
-                            if (val != null && val.IndexOf(guid ?? "", StringComparison.OrdinalIgnoreCase) >= 0)
+                            if (string.IsNullOrEmpty(guid)
+                                ? subName.Equals(keyName, StringComparison.OrdinalIgnoreCase)
+                                : val != null && val.IndexOf(guid, StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 isEnabled = true;
                                 break;

@@ -17,7 +17,7 @@ namespace CxMenuCli.Services
         {
             var items = new List<MenuItem>();
             // 去重：同名项保留第一个
-            var seen = new HashSet<string>();
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             // Only HKCU is read. Entries under MenuExt are enabled, and those under -MenuExt are
             // disabled.

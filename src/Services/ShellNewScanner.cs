@@ -147,9 +147,9 @@ namespace CxMenuCli.Services
                                     {
                                         var progCmdValue = RegistryHelper.GetStringValue(progCmdKey, null);
                                         var progExePath = SourceClassifier.ExtractExecutablePath(progCmdValue);
-                                        // This overwrites targetPath even when the open command
-                                        // yields no path.
-                                        targetPath = SourceClassifier.ResolveFilePath(progExePath) ?? progExePath;
+                                        // A command that yields no path keeps the target found so far.
+                                        if (!string.IsNullOrEmpty(progExePath))
+                                            targetPath = SourceClassifier.ResolveFilePath(progExePath) ?? progExePath;
                                     }
                                 }
                             }
