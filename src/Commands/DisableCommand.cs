@@ -49,54 +49,54 @@ namespace CxMenuCli.Commands
                 case "shell":
                     ok = DisableShell(target);
                     message = ok ? "已禁用" : "禁用失败，请以管理员身份运行";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "shellEx":
                     ok = DisableShellEx(target);
                     message = ok ? "已禁用" : "禁用失败，请以管理员身份运行";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "sendto":
                 case "winx":
                     ok = DisableFile(target);
                     message = ok ? "已禁用" : "禁用失败，文件不存在或无法访问";
-                    if (!ok) errCode = 6;
+                    if (!ok) errCode = (int)CxMenuErrorCode.FileNotFound;
                     break;
 
                 case "shellnew":
                     ok = DisableShellNew(target);
                     message = ok ? "已禁用" : "禁用失败，请以管理员身份运行";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "openwith":
                     ok = DisableOpenWith(target);
                     message = ok ? "已禁用" : "禁用失败，请以管理员身份运行";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "guidblocked":
                     ok = DisableGuidBlocked(target);
                     message = ok ? "已加入屏蔽列表" : "禁用失败，请以管理员身份运行";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "ie":
                     ok = DisableIE(target);
                     message = ok ? "已禁用" : "禁用失败";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "enhancemenus":
                     ok = DisableEnhanceMenus(target);
                     message = ok ? "已禁用" : "禁用失败";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 default:
-                    return new Result { Id = id, Ok = false, Message = "不支持的菜单类型: " + target.Type, ErrorCode = 4 };
+                    return new Result { Id = id, Ok = false, Message = "不支持的菜单类型: " + target.Type, ErrorCode = (int)CxMenuErrorCode.UnsupportedType };
             }
 
             return new Result { Id = id, Ok = ok, Message = message, ErrorCode = errCode };

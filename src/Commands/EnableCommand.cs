@@ -41,56 +41,56 @@ namespace CxMenuCli.Commands
                 case "shell":
                     ok = EnableShell(target);
                     message = ok ? "已启用" : "启用失败，请以管理员身份运行";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "shellEx":
                     ok = EnableShellEx(target);
                     message = ok ? "已启用" : "启用失败，请以管理员身份运行";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "sendto":
                 case "winx":
                     ok = EnableFile(target);
                     message = ok ? "已启用" : "启用失败，文件不存在或无法访问";
-                    if (!ok) errCode = 6;
+                    if (!ok) errCode = (int)CxMenuErrorCode.FileNotFound;
                     break;
 
                 case "shellnew":
                     ok = EnableShellNew(target);
                     message = ok ? "已启用" : "启用失败，请以管理员身份运行";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "openwith":
                     ok = EnableOpenWith(target);
                     message = ok ? "已启用" : "启用失败，请以管理员身份运行";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "guidblocked":
                     ok = EnableGuidBlocked(target);
                     message = ok ? "已从屏蔽列表移除" : "启用失败，请以管理员身份运行";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "ie":
                     ok = EnableIE(target);
                     message = ok ? "已启用" : "启用失败";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "enhancemenus":
                     ok = EnableEnhanceMenus(target);
                     message = ok ? "已启用" : "启用失败";
-                    if (!ok) errCode = 5;
+                    if (!ok) errCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 default:
                     // Unsupported types return the error shape, which has an "error" field instead
                     // of "message".
-                    return WriteError(invokedCommand, id, "不支持的菜单类型: " + target.Type, 4);
+                    return WriteError(invokedCommand, id, "不支持的菜单类型: " + target.Type, (int)CxMenuErrorCode.UnsupportedType);
             }
 
             return WriteResult(invokedCommand, id, "enable", ok, message, errCode);

@@ -23,7 +23,7 @@ namespace CxMenuCli.Commands {
                 }
                 regPath = target.RegPath;
                 if (string.IsNullOrEmpty(regPath)) {
-                    return WriteResult(invokedCommand, id, false, null, "该类型没有对应的注册表位置（sendto/winx 是文件系统项）", 7);
+                    return WriteResult(invokedCommand, id, false, null, "该类型没有对应的注册表位置（sendto/winx 是文件系统项）", (int)CxMenuErrorCode.NoRegistryLocation);
                 }
             }
 
@@ -39,7 +39,7 @@ namespace CxMenuCli.Commands {
                 using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
                     "Software\\Microsoft\\Windows\\CurrentVersion\\Applets\\Regedit")) {
                     if (key == null) {
-                        return WriteResult(invokedCommand, id, false, null, "无法写入 Regedit\\LastKey", 5);
+                        return WriteResult(invokedCommand, id, false, null, "无法写入 Regedit\\LastKey", (int)CxMenuErrorCode.PermissionDenied);
                     }
                     key.SetValue("LastKey", root + "\\" + regPath, Microsoft.Win32.RegistryValueKind.String);
                 }
@@ -52,7 +52,7 @@ namespace CxMenuCli.Commands {
 
                 return WriteResult(invokedCommand, id, true, "已在注册表编辑器中定位", null, 0);
             } catch (Exception ex) {
-                return WriteResult(invokedCommand, id, false, null, "打开注册表失败: " + ex.Message, 8);
+                return WriteResult(invokedCommand, id, false, null, "打开注册表失败: " + ex.Message, (int)CxMenuErrorCode.Exception);
             }
         }
 

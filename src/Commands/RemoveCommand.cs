@@ -37,7 +37,7 @@ namespace CxMenuCli.Commands {
                 case "shell":
                     ok = DeleteRegistryKey(target.RegPath);
                     message = ok ? "已删除" : "删除失败，请以管理员身份运行";
-                    if (!ok) errorCode = 5;
+                    if (!ok) errorCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "shellEx":
@@ -47,7 +47,7 @@ namespace CxMenuCli.Commands {
                     ok = DeleteRegistryKey(target.RegPath) ||
                          DeleteRegistryKey(target.RegPathDisabled);
                     message = ok ? "已删除" : "删除失败，请以管理员身份运行";
-                    if (!ok) errorCode = 5;
+                    if (!ok) errorCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 // Both types are file-system items. Error code 6 tells these apart from registry
@@ -56,44 +56,44 @@ namespace CxMenuCli.Commands {
                 case "winx":
                     ok = DeleteFile(target);
                     message = ok ? "已删除" : "删除失败，文件不存在或无法访问";
-                    if (!ok) errorCode = 6;
+                    if (!ok) errorCode = (int)CxMenuErrorCode.FileNotFound;
                     break;
 
                 case "shellnew":
                     ok = DeleteRegistryKey(target.RegPath) ||
                          DeleteRegistryKey(target.RegPathDisabled);
                     message = ok ? "已删除" : "删除失败，请以管理员身份运行";
-                    if (!ok) errorCode = 5;
+                    if (!ok) errorCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "openwith":
                     ok = DeleteRegistryKey(target.RegPath);
                     message = ok ? "已删除" : "删除失败，请以管理员身份运行";
-                    if (!ok) errorCode = 5;
+                    if (!ok) errorCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "guidblocked":
                     ok = DeleteGuidBlockedValue(target);
                     message = ok ? "已从屏蔽列表删除" : "删除失败，请以管理员身份运行";
-                    if (!ok) errorCode = 5;
+                    if (!ok) errorCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "ie":
                     ok = DeleteRegistryKey(target.RegPath) ||
                          DeleteRegistryKey(target.RegPathDisabled);
                     message = ok ? "已删除" : "删除失败";
-                    if (!ok) errorCode = 5;
+                    if (!ok) errorCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 case "enhancemenus":
                     ok = DeleteEnhanceMenusTarget(target);
                     message = ok ? "已删除" : "删除失败";
-                    if (!ok) errorCode = 5;
+                    if (!ok) errorCode = (int)CxMenuErrorCode.PermissionDenied;
                     break;
 
                 // Unknown types return code 4 before anything is deleted.
                 default:
-                    return WriteError(invokedCommand, id, "不支持的菜单类型: " + target.Type, 4);
+                    return WriteError(invokedCommand, id, "不支持的菜单类型: " + target.Type, (int)CxMenuErrorCode.UnsupportedType);
             }
 
             return WriteResult(invokedCommand, id, "remove", ok, message, errorCode);
