@@ -328,12 +328,12 @@ namespace CxMenuCli.Commands
 
             if (keyName.StartsWith("shellex.", StringComparison.OrdinalIgnoreCase))
             {
-                // 找到 GUID 与文件类型 → 按 GUID 删除
+                // 找到 GUID 与分组路径 → 按 GUID 删除
                 var originalName = keyName.Substring("shellex.".Length);
-                string fileType, foundGuid;
-                if (EnhanceMenusScanner.TryFindShellExGuid(originalName, out fileType, out foundGuid)
-                    && !string.IsNullOrEmpty(fileType))
-                    return RemoveCommand.DeleteEnhanceShellExByGuid(foundGuid, originalName, fileType);
+                string guid, groupPath;
+                if (EnhanceMenusScanner.TryFindShellExGuid(originalName, out guid, out groupPath)
+                    && !string.IsNullOrEmpty(guid))
+                    return RemoveCommand.DeleteEnhanceShellExByGuid(groupPath, originalName, guid);
                 // 找不到 GUID → 回退到直接删
                 return RemoveCommand.DeleteRegistryKey(target.RegPath);
             }

@@ -428,28 +428,28 @@ namespace CxMenuCli.Commands
         /// </summary>
         private static bool EnableEnhanceMenus(ItemResolver.ResolvedTarget target)
         {
-            var shexName = target.KeyName ?? "";
+            var keyName = target.KeyName ?? "";
 
             // ────── shellex 项 ──────
-            if (shexName.StartsWith("shellex.", StringComparison.OrdinalIgnoreCase))
+            if (keyName.StartsWith("shellex.", StringComparison.OrdinalIgnoreCase))
             {
-                var originalName = shexName.Substring("shellex.".Length);
-                string fileType, foundGuid;
-                if (!EnhanceMenusScanner.TryFindShellExGuid(originalName, out fileType, out foundGuid))
+                var originalName = keyName.Substring("shellex.".Length);
+                string guid, groupPath;
+                if (!EnhanceMenusScanner.TryFindShellExGuid(originalName, out guid, out groupPath))
                     return false;
                 return EnhanceMenusWriter.WriteShellExItem(
-                    foundGuid + @"\shellex\ContextMenuHandlers\" + originalName, fileType);
+                    groupPath + @"\shellex\ContextMenuHandlers\" + originalName, guid);
             }
 
             // ────── shell 项 ──────
-            if (shexName.StartsWith("shell.", StringComparison.OrdinalIgnoreCase))
+            if (keyName.StartsWith("shell.", StringComparison.OrdinalIgnoreCase))
             {
-                var itemName = shexName.Substring("shell.".Length);
+                var itemName = keyName.Substring("shell.".Length);
                 XmlNode itemNode;
-                string fileType;
-                if (!EnhanceMenusScanner.TryFindShellItemNode(itemName, out itemNode, out fileType))
+                string groupPath;
+                if (!EnhanceMenusScanner.TryFindShellItemNode(itemName, out itemNode, out groupPath))
                     return false;
-                var writePath = fileType + @"\shell\" + itemName;
+                var writePath = groupPath + @"\shell\" + itemName;
                 return EnhanceMenusWriter.WriteShellItem(itemNode, writePath);
             }
 
