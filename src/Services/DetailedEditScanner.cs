@@ -173,20 +173,19 @@ namespace CxMenuCli.Services
                 // with an empty subpath.
                 var slashIdx = normalized.IndexOf('\\');
                 var rootAlias = slashIdx > 0 ? normalized.Substring(0, slashIdx) : normalized;
-                var rootPath = slashIdx > 0 ? normalized.Substring(slashIdx + 1) : "";
+                var subPath = slashIdx > 0 ? normalized.Substring(slashIdx + 1) : "";
 
                 Microsoft.Win32.RegistryKey key;
-                var upper = rootAlias.ToUpperInvariant();
-                switch (upper)
+                switch (rootAlias.ToUpperInvariant())
                 {
                     case "HKEY_CLASSES_ROOT": case "HKCR":
-                        key = CxMenuCli.Services.RegistryHelper.OpenClassesRoot(rootPath);
+                        key = RegistryHelper.OpenClassesRoot(subPath);
                         break;
                     case "HKEY_LOCAL_MACHINE": case "HKLM":
-                        key = CxMenuCli.Services.RegistryHelper.OpenLocalMachine(rootPath);
+                        key = RegistryHelper.OpenLocalMachine(subPath);
                         break;
                     case "HKEY_CURRENT_USER": case "HKCU":
-                        key = CxMenuCli.Services.RegistryHelper.OpenCurrentUser(rootPath);
+                        key = RegistryHelper.OpenCurrentUser(subPath);
                         break;
                     default:
                         return true;

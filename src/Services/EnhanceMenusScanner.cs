@@ -203,12 +203,7 @@ namespace CxMenuCli.Services
                 return opt.Attributes?["Value"]?.Value;
             }
             // 3) 兜底：第一个
-            var first = nodes[0];
-            if (first == null) return null;
-            var attrs = first.Attributes;
-            if (attrs == null) return null;
-            var valueAttr = attrs["Value"];
-            return valueAttr != null ? valueAttr.Value : null;
+            return nodes[0]?.Attributes?["Value"]?.Value;
         }
 
         private static MenuItem ParseShellItem(XmlNode item, string groupRegPath)
@@ -225,10 +220,10 @@ namespace CxMenuCli.Services
                 iconAttr = valueNode.Attributes?["Icon"]?.Value;
             }
 
-            var textText = ReadCultureText(item, "Text");
+            var localizedText = ReadCultureText(item, "Text");
             // The name falls back in this order: localized Text, then the MUIVerb attribute, then
             // KeyName.
-            var name = string.IsNullOrEmpty(textText) ? muiVerb ?? keyName : textText;
+            var name = string.IsNullOrEmpty(localizedText) ? muiVerb ?? keyName : localizedText;
 
             string commandText = null;
             XmlNode subKeyNode = item.SelectSingleNode("SubKey/Command");
@@ -309,21 +304,19 @@ namespace CxMenuCli.Services
             // An item needs at least a Guid or a KeyName, and one with neither is dropped.
             if (string.IsNullOrEmpty(guid) && string.IsNullOrEmpty(keyName)) return null;
 
-            var textText = ReadCultureText(item, "Text");
-            if (string.IsNullOrEmpty(textText))
+            var name = ReadCultureText(item, "Text");
+            if (string.IsNullOrEmpty(name))
             {
                 if (!string.IsNullOrEmpty(guid))
                 {
                     using (var clsidKey = RegistryHelper.OpenClassesRoot("CLSID\\" + guid))
                     {
-                        textText = RegistryHelper.GetStringValue(clsidKey, null);
+                        name = RegistryHelper.GetStringValue(clsidKey, null);
                     }
                 }
-                if (string.IsNullOrEmpty(textText))
-                    textText = keyName ?? guid;
+                if (string.IsNullOrEmpty(name))
+                    name = keyName ?? guid;
             }
-
-            var name = textText;
 
             // KeyName is preferred over Guid for the handler subkey name, for the RegPath and for
             // the Id.
@@ -337,17 +330,17 @@ namespace CxMenuCli.Services
                 classesRootPath = classesRootPath.Substring("HKCR\\".Length);
 
             var isEnabled = false;
-            using (var resolvedKey = RegistryHelper.OpenClassesRoot(
+            using (var handlersKey = RegistryHelper.OpenClassesRoot(
                         classesRootPath + "\\shellex\\ContextMenuHandlers"))
             {
-                if (resolvedKey != null)
+                if (handlersKey != null)
                 {
                     // The item counts as enabled if any handler's default value contains the Guid,
                     // whatever that handler's own name is. With no Guid, the handler named by
                     // KeyName must exist.
-                    foreach (var subName in resolvedKey.GetSubKeyNames())
+                    foreach (var subName in handlersKey.GetSubKeyNames())
                     {
-                        using (var sub = resolvedKey.OpenSubKey(subName))
+                        using (var sub = handlersKey.OpenSubKey(subName))
                         {
                             var val = RegistryHelper.GetStringValue(sub, null);
                             if (string.IsNullOrEmpty(guid)

@@ -92,8 +92,8 @@ namespace CxMenuCli.Services
                 throw new CxMenuException(CxMenuErrorCode.UnknownScene, "未知的场景: " + target.Scene + "，非 shell 场景");
 
             // Shell items have no separate disabled key: both paths are the same.
-            var baseDisabled = "HKEY_CLASSES_ROOT\\" + basePath;
-            target.RegPath = baseDisabled + "\\" + target.KeyName;
+            var fullBasePath = "HKEY_CLASSES_ROOT\\" + basePath;
+            target.RegPath = fullBasePath + "\\" + target.KeyName;
             target.RegPathDisabled = target.RegPath;
         }
 

@@ -174,9 +174,9 @@ namespace CxMenuCli.Services
 
                             // The display name prefers MenuText, then FriendlyTypeName, then the
                             // ProgId default value, then the bare extension.
-                            var progIdResolved = IndirectStringResolver.Resolve(menuText);
+                            var displayName = IndirectStringResolver.Resolve(menuText);
 
-                            if (string.IsNullOrEmpty(progIdResolved))
+                            if (string.IsNullOrEmpty(displayName))
                             {
                                 // 从 ProgId 默认值获取显示名
                                 if (!string.IsNullOrEmpty(progId))
@@ -186,24 +186,24 @@ namespace CxMenuCli.Services
                                         if (progKey != null)
                                         {
                                             // 先试 FriendlyTypeName，再退回 ProgId 默认值
-                                            progIdResolved = RegistryHelper.GetStringValue(progKey, "FriendlyTypeName");
-                                            if (string.IsNullOrEmpty(progIdResolved))
+                                            displayName = RegistryHelper.GetStringValue(progKey, "FriendlyTypeName");
+                                            if (string.IsNullOrEmpty(displayName))
                                             {
-                                                progIdResolved = RegistryHelper.GetStringValue(progKey, null);
+                                                displayName = RegistryHelper.GetStringValue(progKey, null);
                                             }
                                         }
                                     }
                                 }
 
                                 // 仍然没有则直接用扩展名
-                                if (string.IsNullOrEmpty(progIdResolved))
+                                if (string.IsNullOrEmpty(displayName))
                                 {
-                                    progIdResolved = extKeyName;
+                                    displayName = extKeyName;
                                 }
                                 else
                                 {
                                     // 解析 @instdir\fnames.dll,-3009 这样的间接字符串
-                                    progIdResolved = IndirectStringResolver.Resolve(progIdResolved);
+                                    displayName = IndirectStringResolver.Resolve(displayName);
                                 }
                             }
 
@@ -227,7 +227,7 @@ namespace CxMenuCli.Services
                                 Id = $"shellnew::{extKeyName}",
                                 Type = "shellnew",
                                 Scene = "shellnew",
-                                Name = progIdResolved,
+                                Name = displayName,
                                 Command = command,
                                 Enabled = isEnabled,
                                 RegPath = "HKEY_CLASSES_ROOT\\" + effectivePath,

@@ -77,7 +77,7 @@ namespace CxMenuCli.Services
                     // extension, so two files that differ only by extension stay distinct.
                     items.Add(new MenuItem
                     {
-                        Id = $"winx::{groupName}.{Path.GetFileName(filePath)}",
+                        Id = $"winx::{groupName}.{fileName}",
                         Type = "winx",
                         Scene = "winx",
                         Name = displayName,
