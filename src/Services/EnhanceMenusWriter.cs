@@ -11,7 +11,7 @@ namespace CxMenuCli.Services
     /// </summary>
     public static class EnhanceMenusWriter
     {
-        #region Shell/ShellEx 写入方法（R10）
+        #region Shell/ShellEx 写入方法
 
         /// <summary>
         /// 写入 Shell 类型菜单项（右键菜单）
@@ -68,7 +68,7 @@ namespace CxMenuCli.Services
 
         #endregion
 
-        #region 从 R10 菜单配置写入注册表
+        #region 从菜单配置写入注册表
 
         /// <summary>
         /// Writes one node, then its Value, then each SubKey child under "regPath\childName", depth
@@ -157,7 +157,7 @@ namespace CxMenuCli.Services
         {
             var fileNameXN = cmdXE.SelectSingleNode("FileName");
             var argsXE = cmdXE.SelectSingleNode("Arguments") as XmlElement;
-            var shellx = cmdXE.SelectSingleNode("ShellExecute") as XmlElement;
+            var shellExecuteXE = cmdXE.SelectSingleNode("ShellExecute") as XmlElement;
 
             // A missing or blank FileName writes nothing, not even an empty command.
             var fileName = fileNameXN?.InnerText?.Trim();
@@ -168,7 +168,7 @@ namespace CxMenuCli.Services
             fileName = Environment.ExpandEnvironmentVariables(fileName);
             arguments = Environment.ExpandEnvironmentVariables(arguments);
 
-            // 参数前后缀（来自 R10 Arguments 元素的 Prefix/Suffix 属性）
+            // 参数前后缀（来自 Arguments 元素的 Prefix/Suffix 属性）
             var argPrefix = argsXE?.GetAttribute("Prefix") ?? "";
             var argSuffix = argsXE?.GetAttribute("Suffix") ?? "";
             // Prefix and Suffix are added after expansion, so any %NAME% in them stays literal.
@@ -176,13 +176,13 @@ namespace CxMenuCli.Services
                 arguments = argPrefix + arguments + argSuffix;
 
             string commandValue;
-            if (shellx != null)
+            if (shellExecuteXE != null)
             {
                 // The defaults are verb "open" and window style 1. A non-numeric WindowStyle
                 // throws.
-                var verb = shellx.HasAttribute("Verb") ? shellx.GetAttribute("Verb") : "open";
-                var windowStyle = shellx.HasAttribute("WindowStyle") ? Convert.ToInt32(shellx.GetAttribute("WindowStyle")) : 1;
-                var directory = Environment.ExpandEnvironmentVariables(shellx.GetAttribute("Directory") ?? "");
+                var verb = shellExecuteXE.HasAttribute("Verb") ? shellExecuteXE.GetAttribute("Verb") : "open";
+                var windowStyle = shellExecuteXE.HasAttribute("WindowStyle") ? Convert.ToInt32(shellExecuteXE.GetAttribute("WindowStyle")) : 1;
+                var directory = Environment.ExpandEnvironmentVariables(shellExecuteXE.GetAttribute("Directory") ?? "");
                 commandValue = BuildShellExecuteCommand(fileName, arguments, verb, windowStyle, directory);
             }
             else

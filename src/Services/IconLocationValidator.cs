@@ -3,7 +3,7 @@ using System.Drawing;
 namespace CxMenuCli.Services
 {
     /// <summary>
-    /// R10 图标 Location 格式校验。
+    /// 图标 Location 格式校验。
     /// 写入前统一调用 <see cref="Validate"/>：能取到图标则原样返回，
     /// 否则在索引非 0 时回退到索引 0 再试一次，仍失败则返回 null。
     /// </summary>
